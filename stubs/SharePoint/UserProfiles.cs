@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Server's user profile and audience services, which cannot be had here.
 // The profiles are read from an XML file: one UserProfile element a profile, each attribute a property
-// (AccountName, PreferredName, Manager, ...); a value holding several entries separated by ';' is multivalued.
+// (AccountName, PreferredName, Manager, ...); a value holding several entries separated by ';' is multivalued,
+// and a property is defined when any profile has it.
 using System;
 using System.Collections;
 using System.Configuration;
@@ -71,9 +72,17 @@ namespace Microsoft.Office.Server.UserProfiles
             get { return this["PreferredName"].ToString(); }
         }
 
+        // A property that no profile in the store has is not defined, as SharePoint throws for it.
         public UserProfileValueCollection this[string propertyName]
         {
-            get { return new UserProfileValueCollection((string)element.Attribute(propertyName)); }
+            get
+            {
+                if (!element.Parent.Elements("UserProfile").Any(e => e.Attribute(propertyName) != null))
+                {
+                    throw new ArgumentException("Property not defined: " + propertyName);
+                }
+                return new UserProfileValueCollection((string)element.Attribute(propertyName));
+            }
         }
 
         // The profiles whose manager this account is.
