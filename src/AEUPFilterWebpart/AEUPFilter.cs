@@ -294,6 +294,14 @@ namespace AEUPFilterWebpart
                         myFilterValue = null;
                     }
                 }
+                else if (pedi != null)
+                {
+                    myFilterValue = pedi.CommaSeparatedAccounts;
+                    if (String.IsNullOrEmpty(myFilterValue))
+                    {
+                        myFilterValue = null;
+                    }
+                }
                 else if (filterCheckbox != null)
                 {
                     for (int i = 0; i < filterCheckbox.Items.Count; i++)
@@ -1746,6 +1754,7 @@ namespace AEUPFilterWebpart
                 lit += currentUser + ":" + myUserValue;
             }
             writer.Write(lit);
+            writer.Write(lic);
             if (!String.IsNullOrEmpty(cssStyle))
             {
                 writer.Write("<style>" + cssStyle + "</style>");

@@ -23,6 +23,7 @@ namespace AEUPFilterWebpart
             writer.Write("AE User Profile Filter Web Part<br>&copy; 2022 <a href='http://www.torvatec.example/sharepoint' title='Torvatec Engineering Sharepoint Homepage'>TORVATEC ENGINEERING AG</a>");
             writer.Write("<br><span style='color:gray'>Version 1.0.21</span>");
             writer.Write("&nbsp;<a href='http://www.torvatec.example/apps/page.asp?Q=5835' target=_blank>(Details..)</a>");
+            writer.Write("<br>" + AEUPFilter.licenseInfo);
         }
         public override void SyncChanges() { }
         public override bool ApplyChanges() { return true; }
