@@ -17,7 +17,7 @@ namespace Microsoft.SharePoint.WebControls
         public bool ValidatorEnabled { get; set; }
 
         // The accounts as they were typed.
-        public string CommaSeparatedAccounts { get; set; }
+        public string CommaSeparatedAccounts { get; private set; }
 
         protected override HtmlTextWriterTag TagKey
         {
