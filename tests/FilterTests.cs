@@ -49,6 +49,8 @@ namespace AEUPFilter.Tests
             Assert.Equal("Marketing", Consumer(page));
             page = Get("FilterType=Checkboxes&UserProfileProperty=Skills&__EVENTTARGET=filter$ctl00$1&filter$ctl00$1=C%23&filter$ctl00$4=Negotiation");
             Assert.Equal("C#|Negotiation", Consumer(page));
+            Assert.Contains("<label for=\"filter_ctl00_2\">Head of Sales &amp; Service</label>", Get("FilterType=RadioButtons&UserProfileProperty=Title"));
+            Assert.Contains("<label for=\"filter_ctl00_2\">Head of Sales &amp; Service</label>", Get("FilterType=Checkboxes&UserProfileProperty=Title"));
         }
 
         [Fact]
@@ -61,6 +63,10 @@ namespace AEUPFilter.Tests
             page = Get("FilterType=List&UserProfileProperty=AllReports&FilterControlCSS=padding:3px;active:yellow&__EVENTTARGET=__Page&__EVENTARGUMENT=AEFilter_contoso%C2%ACbob");
             Assert.Equal("contoso\\bob", Consumer(page));
             Assert.Contains("background-color:yellow;cursor:pointer'  ONCLICK=\"javascript:__doPostBack('__Page', 'AEFilter_contoso¬bob')", page);
+            page = Get("FilterType=Tabs&UserProfileProperty=Title");
+            Assert.Contains("'AEFilter_Director\\u0027s Assistant')", page);
+            Assert.Contains(" href='#'>Head of Sales &amp; Service</a>", page);
+            Assert.Contains("'AEFilter_contoso\\\\alice')", Get("FilterType=Tabs&UserProfileProperty=Manager"));
         }
 
         [Fact]
@@ -68,6 +74,8 @@ namespace AEUPFilter.Tests
         {
             string page = Get("FilterType=User&UserProfileProperty=WorkEmail");
             Assert.Contains("contoso\\alice:alice@contoso.com<p", page);
+            Assert.Contains("contoso\\alice:Head of Sales &amp; Service<p", Get("FilterType=User&UserProfileProperty=Title"));
+            Assert.Contains("?Title=Head+of+Sales+%26+Service", Get("FilterType=User&UserProfileProperty=Title&Options=urlfilter=1"));
             Assert.Equal("alice@contoso.com", Consumer(page));
             Assert.Equal("alice", Consumer(Get("FilterType=User&UserProfileProperty=WorkEmail&Options=maildomain=0")));
             page = Get("FilterType=User&UserProfileProperty=Department&Options=hideuser=1");

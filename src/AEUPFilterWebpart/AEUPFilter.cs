@@ -1204,11 +1204,11 @@ namespace AEUPFilterWebpart
                             string ss = sval.Substring(0, i);
                             if (radio)
                             {
-                                filterRadio.Items.Add(new ListItem(dval, ss));
+                                filterRadio.Items.Add(new ListItem(HttpUtility.HtmlEncode(dval), ss));
                             }
                             else if (check)
                             {
-                                filterCheckbox.Items.Add(new ListItem(dval, ss));
+                                filterCheckbox.Items.Add(new ListItem(HttpUtility.HtmlEncode(dval), ss));
                             }
                             else if (combo)
                             {
@@ -1224,7 +1224,7 @@ namespace AEUPFilterWebpart
                                 {
                                     dval = dval.Replace("¬", " (") + ")";
                                 }
-                                string evform = " ONCLICK=\"javascript:__doPostBack('__Page', 'AEFilter_" + ss + "');javascript:return false;\"";
+                                string evform = " ONCLICK=\"javascript:__doPostBack('__Page', 'AEFilter_" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(ss)) + "');javascript:return false;\"";
                                 string uufccss = fccss;
                                 if (this.Page.IsPostBack && isFilterConnected)
                                 {
@@ -1249,7 +1249,7 @@ namespace AEUPFilterWebpart
                                 {
                                     vtablst += "<tr>";
                                 }
-                                vtablst += "<td class=AEFilterTab style='" + uufccss + "' " + evform + ">" + bullet + "<a id='aeFilterTabId' " + fontclr + evform + " href='#'>" + dval + "</a></td>";
+                                vtablst += "<td class=AEFilterTab style='" + uufccss + "' " + evform + ">" + bullet + "<a id='aeFilterTabId' " + fontclr + evform + " href='#'>" + HttpUtility.HtmlEncode(dval) + "</a></td>";
                                 if (vtabs)
                                 {
                                     vtablst += "</tr>";
@@ -1744,14 +1744,14 @@ namespace AEUPFilterWebpart
                         {
                             curl = curl.Remove(curl.IndexOf("?"));
                         }
-                        curl += "?" + cuserProperty + "=" + myUserValue;
+                        curl += "?" + cuserProperty + "=" + HttpUtility.UrlEncode(myUserValue);
                         HttpContext.Current.Response.Redirect(curl);
                     }
                 }
             }
             if (cuser && !hideUser)
             {
-                lit += currentUser + ":" + myUserValue;
+                lit += HttpUtility.HtmlEncode(currentUser + ":" + myUserValue);
             }
             writer.Write(lit);
             writer.Write(lic);
