@@ -49,6 +49,7 @@ namespace AEUPFilter.Tests
             Assert.Equal("Marketing", Consumer(page));
             page = Get("FilterType=Checkboxes&UserProfileProperty=Skills&__EVENTTARGET=filter$ctl00$1&filter$ctl00$1=C%23&filter$ctl00$4=Negotiation");
             Assert.Equal("C#|Negotiation", Consumer(page));
+            Assert.Equal("C#", Consumer(Get("FilterType=Checkboxes&UserProfileProperty=Skills&DefaultValue=Design&__EVENTTARGET=filter$ctl00$1&filter$ctl00$1=C%23")));
             Assert.Contains("<label for=\"filter_ctl00_2\">Head of Sales &amp; Service</label>", Get("FilterType=RadioButtons&UserProfileProperty=Title"));
             Assert.Contains("<label for=\"filter_ctl00_2\">Head of Sales &amp; Service</label>", Get("FilterType=Checkboxes&UserProfileProperty=Title"));
         }
@@ -109,6 +110,7 @@ namespace AEUPFilter.Tests
             Assert.Contains("<option selected=\"selected\" value=\"Marketing\">", page);
             Assert.Equal("Marketing", Consumer(page));
             Assert.Equal("Sales", Consumer(Get("UserProfileProperty=Department&DefaultValue={Department}")));
+            Assert.Contains("<option selected=\"selected\" value=\"contoso\\alice\">", Get("UserProfileProperty=Manager&DefaultValue={AccountName}"));
             Assert.Equal("bob@contoso.com", Consumer(Get("FilterType=User&UserProfileProperty=WorkEmail&DefaultValue={AccountName}&AccountName=contoso\\bob")));
         }
 

@@ -304,6 +304,7 @@ namespace AEUPFilterWebpart
                 }
                 else if (filterCheckbox != null)
                 {
+                    myFilterValue = null;
                     for (int i = 0; i < filterCheckbox.Items.Count; i++)
                     {
                         if (filterCheckbox.Items[i].Selected == true)
@@ -999,7 +1000,7 @@ namespace AEUPFilterWebpart
                                         UserProfile up = upman.GetUserProfile(currentUser);
                                         if (up[tVal].Value != null)
                                         {
-                                            selectedValue = up[userProperty].ToString();
+                                            selectedValue = up[tVal].ToString();
                                         }
                                         if (trace)
                                         {
