@@ -478,9 +478,9 @@ namespace AEUPFilterWebpart
             if (_RememberLastValue)
             {
                 cookieName = "AEUPFI_";
-                if (!String.IsNullOrEmpty((string)this.ID))
+                if (!String.IsNullOrEmpty(this.ID))
                 {
-                    string wid = this.ID.ToString();
+                    string wid = this.ID;
                     if (trace)
                     {
                         dmp += "<li>WebPartID=" + wid;
@@ -573,7 +573,7 @@ namespace AEUPFilterWebpart
             string urlproperty = myprop;
             if (myprop.Contains("{uid}"))
             {
-                myprop = myprop.Replace("{uid}", HttpContext.Current.User.Identity.Name.ToString());
+                myprop = myprop.Replace("{uid}", HttpContext.Current.User.Identity.Name);
             }
             else if (myprop.StartsWith("{"))
             {
@@ -584,7 +584,7 @@ namespace AEUPFilterWebpart
                 }
                 if (HttpContext.Current.Request.QueryString[paramName] != null)
                 {
-                    myprop = HttpContext.Current.Request.QueryString[paramName].ToString();
+                    myprop = HttpContext.Current.Request.QueryString[paramName];
                 }
                 else
                 {
@@ -800,11 +800,11 @@ namespace AEUPFilterWebpart
                             {
                                 dmp += "..get audiences";
                             }
-                            currentUser = HttpContext.Current.User.Identity.Name.ToString();
+                            currentUser = HttpContext.Current.User.Identity.Name;
 
                             AudienceManager am = new AudienceManager();
 
-                            ArrayList audIDs = (ArrayList)am.GetUserAudienceIDs(false);
+                            ArrayList audIDs = am.GetUserAudienceIDs(false);
                             if (trace)
                             {
                                 dmp += ", found=" + audIDs.Count;
@@ -833,7 +833,7 @@ namespace AEUPFilterWebpart
                         {
                             bool directReports = (userProperty == "DirectReports");
                             bool allReports = (userProperty == "AllReports");
-                            currentUser = HttpContext.Current.User.Identity.Name.ToString();
+                            currentUser = HttpContext.Current.User.Identity.Name;
                             if (currentUser.Contains("|"))
                             {
                                 i = currentUser.IndexOf("|");
@@ -849,7 +849,7 @@ namespace AEUPFilterWebpart
                                 }
                                 if (HttpContext.Current.Request.QueryString[qsname] != null)
                                 {
-                                    currentUser = HttpContext.Current.Request.QueryString[qsname].ToString();
+                                    currentUser = HttpContext.Current.Request.QueryString[qsname];
                                 }
                             }
                             else if (!String.IsNullOrEmpty(_DefaultValue))
@@ -977,7 +977,7 @@ namespace AEUPFilterWebpart
                                             enumerator.Reset();
                                             while (enumerator.MoveNext())
                                             {
-                                                bupList.Add((UserProfile)enumerator.Current);
+                                                bupList.Add(enumerator.Current);
                                             }
 
                                             if (_CacheDuration > 0)
