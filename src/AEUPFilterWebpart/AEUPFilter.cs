@@ -276,7 +276,6 @@ namespace AEUPFilterWebpart
                 EnsureChildControls();
 
                 string[] myFilterValues = new string[1];
-                List<string> myList = new List<string>();
 
                 if (filterCombo != null)
                 {
@@ -310,7 +309,6 @@ namespace AEUPFilterWebpart
                         if (filterCheckbox.Items[i].Selected == true)
                         {
                             dmp += "<li>Filter parameter Values=" + filterCheckbox.Items[i].Value;
-                            myList.Add(filterCheckbox.Items[i].Value);
                             if (!String.IsNullOrEmpty(myFilterValue))
                             {
                                 myFilterValue += "|";
@@ -336,8 +334,7 @@ namespace AEUPFilterWebpart
                 }
                 myFilterValues[0] = myFilterValue;
                 dmp += "<li>Filter parameter Values=" + myFilterValue + "/tabbed=" + tabbd;
-                ReadOnlyCollection<string> _list = new ReadOnlyCollection<string>(myFilterValues);
-                return _list;
+                return new ReadOnlyCollection<string>(myFilterValues);
             }
         }
 
@@ -353,8 +350,7 @@ namespace AEUPFilterWebpart
             MyEditor uefEditor = new MyEditor();
             uefEditor.ID = this.ID + "_editorPart";
             editorParts.Add(uefEditor);
-            EditorPartCollection editorPartCollection = new EditorPartCollection(editorParts);
-            return editorPartCollection;
+            return new EditorPartCollection(editorParts);
         }
 
         protected override void OnLoad(EventArgs e)
@@ -657,10 +653,9 @@ namespace AEUPFilterWebpart
             }
             else
             {
-                string qsDefault = _DefaultValue;
-                if (!qsDefault.StartsWith("{"))
+                if (!_DefaultValue.StartsWith("{"))
                 {
-                    myFilterValue = qsDefault;
+                    myFilterValue = _DefaultValue;
                 }
             }
             if ((combo || radio || check || tabbd || vtabs || cuser || trans || ppick) == false)
@@ -724,9 +719,8 @@ namespace AEUPFilterWebpart
             }
             if (!String.IsNullOrEmpty(urlproperty))
             {
-                string tfccss = fccss;
                 string fontclr = "";
-                string[] addOns = tfccss.Split(';');
+                string[] addOns = fccss.Split(';');
                 for (int z = 0; z < addOns.Length; z++)
                 {
                     if (addOns[z].Trim().StartsWith("color:"))
@@ -734,12 +728,11 @@ namespace AEUPFilterWebpart
                         fontclr = " style='" + addOns[z] + "' ";
                     }
                 }
-                string xprops = urlproperty;
                 bool changeable = false;
-                if (xprops.Contains("\\"))
+                if (urlproperty.Contains("\\"))
                 {
-                    i = xprops.IndexOf("\\");
-                    myprop = xprops.Substring(i + 1);
+                    i = urlproperty.IndexOf("\\");
+                    myprop = urlproperty.Substring(i + 1);
                     urlproperty = urlproperty.Substring(0, i);
                     try
                     {
@@ -812,9 +805,8 @@ namespace AEUPFilterWebpart
                             foreach (AudienceNameID a in audIDs)
                             {
                                 if (trace) dmp += "<br>" + a.AudienceName;
-                                string aID = a.AudienceID;
-                                if (trace) dmp += "|" + aID;
-                                myUserValue += aID + ";";
+                                if (trace) dmp += "|" + a.AudienceID;
+                                myUserValue += a.AudienceID + ";";
                             }
                             myFilterValue = myUserValue;
                             cuserProperty = userProperty;
@@ -1694,13 +1686,12 @@ namespace AEUPFilterWebpart
                     }
                     if (_RememberLastValue)
                     {
-                        string value = pv;
                         if (trace)
                         {
-                            dmp += "<li>Setting Cookie " + cookieName + "=" + value;
+                            dmp += "<li>Setting Cookie " + cookieName + "=" + pv;
                         }
                         var cookie = new HttpCookie(cookieName);
-                        cookie.Values["Preset"] = value;
+                        cookie.Values["Preset"] = pv;
                         cookie.Values["Created"] = DateTime.Now.AddSeconds(5).ToString();
                         cookie.Expires = DateTime.Now.AddDays(100);
                         HttpContext.Current.Response.Cookies.Add(cookie);
