@@ -1188,7 +1188,7 @@ namespace AEUPFilterWebpart
                                 vtablst += "<tr><td class=AEFilterTab style='cursor:pointer;" + fccss + "'" + evform + ">" + bullet + "<a id='aeFilterTabId' " + fontclr + evform + " href='#'>" + empty + "</a></td></tr>";
                             }
                         }
-                        bool todo = false;
+                        bool valueMarked = false;
                         for (int j = 0; j < comboValues.Count; j++)
                         {
                             string sval = comboValues[j].ToString();
@@ -1228,13 +1228,13 @@ namespace AEUPFilterWebpart
                                     if (ss.Replace("¬", "\\") == myFilterValue)
                                     {
                                         uufccss += ";background-color:" + arrow;
-                                        todo = true;
+                                        valueMarked = true;
                                     }
                                 }
                                 else if (selected && dval == selectedValue || (showpresets || changeable) && ss == myprop)
                                 {
                                     uufccss += ";background-color:" + arrow;
-                                    todo = true;
+                                    valueMarked = true;
                                     myFilterValue = ss;
                                 }
                                 uufccss += ";cursor:pointer";
@@ -1248,7 +1248,7 @@ namespace AEUPFilterWebpart
                                     vtablst += "</tr>";
                                 }
                             }
-                            if (todo == false)
+                            if (valueMarked == false)
                             {
                                 int list_index = j;
                                 if (addEmpty)
@@ -1273,7 +1273,7 @@ namespace AEUPFilterWebpart
                                     {
                                         filterCombo.Items[list_index].Selected = true;
                                     }
-                                    todo = true;
+                                    valueMarked = true;
                                 }
                                 else if (showpresets || changeable)
                                 {
@@ -1291,7 +1291,7 @@ namespace AEUPFilterWebpart
                                         {
                                             filterCombo.Items[list_index].Selected = true;
                                         }
-                                        todo = true;
+                                        valueMarked = true;
                                     }
                                 }
                             }
