@@ -1195,13 +1195,14 @@ namespace AEUPFilterWebpart
                             i = sval.IndexOf("~");
                             string dval = sval.Substring(i + 1);
                             string ss = sval.Substring(0, i);
+                            // HtmlAttributeEncode keeps the ¦ that OnPreRender looks for in the item text
                             if (radio)
                             {
-                                filterRadio.Items.Add(new ListItem(HttpUtility.HtmlEncode(dval), ss));
+                                filterRadio.Items.Add(new ListItem(HttpUtility.HtmlAttributeEncode(dval), ss));
                             }
                             else if (check)
                             {
-                                filterCheckbox.Items.Add(new ListItem(HttpUtility.HtmlEncode(dval), ss));
+                                filterCheckbox.Items.Add(new ListItem(HttpUtility.HtmlAttributeEncode(dval), ss));
                             }
                             else if (combo)
                             {
